@@ -120,7 +120,7 @@ namespace Brimerel.MIP.Platform.Facade
             task.Start(TaskScheduler.Default);
         }
 
-        protected Task<T> CreateAndStartTask<T>(int taskHash, Func<T> func, EventHandler<GenericEvent<T>> eventHandler, bool discardExisting = false)
+        protected Task<T> CreateAndStartTask<T>(int taskHash, Func<T> func, EventHandler<GenericEvent<T>> eventHandler = null, bool discardExisting = false)
         {
             Task fallback;
             // The lookup and insert share one lock, so two callers with the same hash cannot both

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using Brimerel.MIP.Platform.Common.Util;
 using Brimerel.MIP.Platform.Domain;
 
 namespace Brimerel.MIP.Platform.Facade
