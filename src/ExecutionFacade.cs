@@ -280,6 +280,19 @@ namespace Brimerel.MIP.Platform.Facade
             ((IDisposable)service).Dispose();
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (!_disposed)
+            {
+                if (disposing)
+                {
+                    DisposeService(_executionService);
+                }
+            }
+
+            base.Dispose(disposing);
+        }
+
         #endregion
 
         ///////////////////////////////////////////////////////////////////////////
