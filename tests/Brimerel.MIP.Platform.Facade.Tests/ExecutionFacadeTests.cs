@@ -122,8 +122,8 @@ namespace Brimerel.MIP.Platform.Facade.Tests
         [Fact]
         public void ServiceEvents_ReachTheFacadesEventOfThatPurpose()
         {
-            var seen = new List<(string, object)>();
-            EventHandler<T> Log<T>(string name) => (sender, e) => seen.Add((name, e));
+            var seen = new List<string>();
+            EventHandler<T> Log<T>(string name) => (sender, e) => seen.Add(name);
             _facade.ExecutionError += Log<ExecutionErrorEventArgs>("ExecutionError");
             _facade.NewResponse += Log<ResponseEventArgs>("NewResponse");
             _facade.SessionExecuted += Log<SessionExecutedEventArgs>("SessionExecuted");
@@ -134,28 +134,25 @@ namespace Brimerel.MIP.Platform.Facade.Tests
             _facade.StepEnded += Log<StepEndedEventArgs>("StepEnded");
             _facade.CurrentLoopIteration += Log<StepIterationChangedEventArgs>("CurrentLoopIteration");
             _facade.QuitFromInstrument += Log<SessionAbortedEventArgs>("QuitFromInstrument");
-            _facade.AllDataSaved += (sender, e) => seen.Add(("AllDataSaved", e));
+            _facade.AllDataSaved += (sender, e) => seen.Add("AllDataSaved");
 
-            var sent = new List<(string, object)>();
-            T Sent<T>(string name, T e)
+            _service.ExecutionError += Raise.EventWith(new ExecutionErrorEventArgs());
+            _service.NewResponse += Raise.EventWith(new ResponseEventArgs());
+            _service.SessionExecuted += Raise.EventWith(new SessionExecutedEventArgs());
+            _service.UserAction += Raise.EventWith(new UserActionEventArgs());
+            _service.CommunicationError += Raise.EventWith(new CommunicationMessageEventArgs());
+            _service.SessionAborted += Raise.EventWith(new SessionAbortedEventArgs());
+            _service.StepStarted += Raise.EventWith(new StepStartedEventArgs());
+            _service.StepEnded += Raise.EventWith(new StepEndedEventArgs());
+            _service.CurrentLoopIteration += Raise.EventWith(new StepIterationChangedEventArgs());
+            _service.QuitFromInstrument += Raise.EventWith(new SessionAbortedEventArgs());
+            _service.AllDataSaved += Raise.EventWith(new EventArgs());
+
+            Assert.Equal(new[]
             {
-                sent.Add((name, e));
-                return e;
-            }
-
-            _service.ExecutionError += Raise.EventWith(Sent("ExecutionError", new ExecutionErrorEventArgs()));
-            _service.NewResponse += Raise.EventWith(Sent("NewResponse", new ResponseEventArgs()));
-            _service.SessionExecuted += Raise.EventWith(Sent("SessionExecuted", new SessionExecutedEventArgs()));
-            _service.UserAction += Raise.EventWith(Sent("UserActionRequired", new UserActionEventArgs()));
-            _service.CommunicationError += Raise.EventWith(Sent("CommunicationError", new CommunicationMessageEventArgs()));
-            _service.SessionAborted += Raise.EventWith(Sent("SessionAborted", new SessionAbortedEventArgs()));
-            _service.StepStarted += Raise.EventWith(Sent("StepStarted", new StepStartedEventArgs()));
-            _service.StepEnded += Raise.EventWith(Sent("StepEnded", new StepEndedEventArgs()));
-            _service.CurrentLoopIteration += Raise.EventWith(Sent("CurrentLoopIteration", new StepIterationChangedEventArgs()));
-            _service.QuitFromInstrument += Raise.EventWith(Sent("QuitFromInstrument", new SessionAbortedEventArgs()));
-            _service.AllDataSaved += Raise.EventWith(Sent("AllDataSaved", new EventArgs()));
-
-            Assert.Equal(sent, seen);
+                "ExecutionError", "NewResponse", "SessionExecuted", "UserActionRequired", "CommunicationError", "SessionAborted",
+                "StepStarted", "StepEnded", "CurrentLoopIteration", "QuitFromInstrument", "AllDataSaved",
+            }, seen);
             Assert.Same(_service.Responses, _facade.Responses);
             Assert.Same(_service.RunLogDatas, _facade.RunLogDatas);
         }

@@ -130,12 +130,12 @@ namespace Brimerel.MIP.Platform.Facade.Tests
             var firmware = new FirmwareUpdateRequiredEventArgs();
             void RaiseAll()
             {
-                _service.InstrumentInfoUpdate += Raise.Event<EventHandler<InstrumentInfoEventArgs>>(_service, info);
-                _service.InstrumentError += Raise.Event<EventHandler<CommunicationMessageEventArgs>>(_service, error);
-                _service.InstrumentProcedure += Raise.Event<EventHandler<InstrumentProcedureEventArgs>>(_service, procedure);
+                _service.InstrumentInfoUpdate += Raise.EventWith(_service, info);
+                _service.InstrumentError += Raise.EventWith(_service, error);
+                _service.InstrumentProcedure += Raise.EventWith(_service, procedure);
                 _service.InstrumentUpdated += Raise.Event<EventHandler<Instrument>>(_service, instrument);
                 _service.AbortFromInstrument += Raise.Event<EventHandler<string>>(_service, "S1");
-                _service.FirmwareUpdateRequired += Raise.Event<EventHandler<FirmwareUpdateRequiredEventArgs>>(_service, firmware);
+                _service.FirmwareUpdateRequired += Raise.EventWith(_service, firmware);
             }
 
             RaiseAll();
