@@ -355,8 +355,7 @@ namespace Brimerel.MIP.Platform.Facade
 			int actionId = "DeletePlateTemplate".GetHashCode();
 			Func<bool> action = () =>
 			{
-				// The message puts a literal '+' before the upper-cased Guid.
-				return SettingsService.RemovePlateTemplate(plateTemplate.Id, "Deleted plate template. ID: +" + plateTemplate.Id.ToString().ToUpper());
+				return SettingsService.RemovePlateTemplate(plateTemplate.Id, "Deleted plate template. ID: " + plateTemplate.Id.ToString().ToUpper());
 			};
 
 			return CreateAndStartTask(actionId, action, this.DeletePlateTemplateEvent, false);

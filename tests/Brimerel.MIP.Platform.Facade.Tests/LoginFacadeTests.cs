@@ -38,5 +38,41 @@ namespace Brimerel.MIP.Platform.Facade.Tests
             Assert.Null(await _facade.GetUser(new UserLoginInfo()));
             _settings.DidNotReceiveWithAnyArgs().ReleaseUserLocks(default, default);
         }
+
+        [Fact]
+        public async Task UpdateSecurityKeys_ReturnsTheServicesUser()
+        {
+            var user = new User();
+            var updated = new User();
+            _settings.UpdateSecurityKeys(user).Returns(updated);
+            var raised = Wait.For<GenericEvent<User>>(h => _facade.UpdateSecurityKeysEvent += h);
+
+            Assert.Same(updated, await _facade.UpdateSecurityKeys(user));
+            Assert.Same(updated, (await raised).Result);
+        }
+
+        [Fact]
+        public async Task LoginTrack_WritesTheAttemptWithItsUtcDate()
+        {
+            AuditTrailLogin written = null;
+            _audit.AddLoginAudit(Arg.Do<AuditTrailLogin>(a => written = a));
+            var raised = Wait.For<GenericEvent<bool>>(h => _facade.LoginTracked += h);
+            var before = DateTime.UtcNow;
+
+            Assert.True(await _facade.LoginTrack(@"LAB\ann", false));
+            Assert.True((await raised).Result);
+            Assert.Equal(@"LAB\ann", written.UserDomainName);
+            Assert.False(written.Success);
+            Assert.Equal(DateTimeKind.Utc, written.Date.Kind);
+            Assert.InRange(written.Date, before, DateTime.UtcNow);
+        }
+
+        [Fact]
+        public async Task LoginTrack_AuditWriteThrows_GivesFalse()
+        {
+            _audit.WhenForAnyArgs(a => a.AddLoginAudit(default)).Throw(new InvalidOperationException());
+
+            Assert.False(await _facade.LoginTrack("ann", true));
+        }
     }
 }
