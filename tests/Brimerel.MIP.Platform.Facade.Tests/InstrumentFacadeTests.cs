@@ -88,13 +88,7 @@ namespace Brimerel.MIP.Platform.Facade.Tests
 
             Assert.Same(beam, _facade.GetBeamType("S1"));
             Assert.Equal("Lid open", _facade.GetTranslatedErrorMessage("S1", 42, false, true));
-        }
-
-        [Fact]
-        public void BeamType_NoEngine_IsFalseLinear()
-        {
             _service.GetExistingEngine("S9", false).Returns((IExecutionEngine)null);
-
             Assert.Equal(Tuple.Create(false, BeamType.Linear), _facade.GetBeamType("S9"));
         }
 

@@ -55,28 +55,19 @@ namespace Brimerel.MIP.Platform.Facade.Tests
         }
 
         [Fact]
-        public async Task Import_ReadsTheItemsAndImportsThem()
+        public async Task Import_ReadsTheItemsAndImportsThem_AlsoWithAnEmptyPath()
         {
             var user = new User();
             var items = new List<ImportItem> { new ImportItem() };
             var sessions = new List<Session>();
             _reporting.GetImportItemsFromExportData("x.zip", ImportFileType.Export).Returns(items);
             _reporting.Import(user, "files", items, ImportFileType.Export, "import").Returns(sessions);
+            _reporting.Import(user, "", items, ImportFileType.Export, null).Returns(sessions);
             var imported = Wait.For<GenericEvent<IEnumerable<Session>>>(h => _facade.XmlImportedEvent += h);
 
             Assert.Same(items, await _facade.GetImportItems("x.zip", ImportFileType.Export));
             Assert.Same(sessions, await _facade.ImportSessions(user, "files", items, ImportFileType.Export, "import"));
             Assert.Same(sessions, (await imported).Result);
-        }
-
-        [Fact]
-        public async Task ImportSessions_EmptyPath_StillImports()
-        {
-            var user = new User();
-            var items = new List<ImportItem> { new ImportItem() };
-            var sessions = new List<Session>();
-            _reporting.Import(user, "", items, ImportFileType.Export, null).Returns(sessions);
-
             Assert.Same(sessions, await _facade.ImportSessions(user, "", items));
         }
 

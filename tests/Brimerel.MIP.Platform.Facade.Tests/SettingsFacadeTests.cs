@@ -34,25 +34,18 @@ namespace Brimerel.MIP.Platform.Facade.Tests
         }
 
         [Fact]
-        public async Task ApplicationSettings_SavedWithTheLogFlagPassedToTheInstrumentService()
+        public async Task ApplicationSettings_SavedWithTheLogFlagPassedToTheInstrumentService_ServiceSideUpdatesRaised()
         {
             var settings = new ApplicationSettings { GenerateIntrumentCommunicationLog = true };
             _settings.GetApplicationSettings().Returns(settings);
+            var raised = Wait.For<GenericEvent<bool>>(h => _facade.UpdateApplicationSettingsEvent += h);
 
+            _settings.ApplicationSettingsUpdated += Raise.Event<EventHandler<ApplicationSettings>>(_settings, settings);
+            await raised;
             Assert.Same(settings, await _facade.GetApplicationSettings());
             Assert.True(await _facade.UpdateApplicationSettings(settings));
             _settings.Received(1).SaveApplicationSettings(settings);
             _instruments.Received(1).SetGenerateInstrumentCommunicationsLog(true);
-        }
-
-        [Fact]
-        public async Task ServiceSideSettingsUpdate_RaisesUpdateApplicationSettingsEvent()
-        {
-            var raised = Wait.For<GenericEvent<bool>>(h => _facade.UpdateApplicationSettingsEvent += h);
-
-            _settings.ApplicationSettingsUpdated += Raise.Event<EventHandler<ApplicationSettings>>(_settings, new ApplicationSettings());
-
-            await raised;
         }
 
         [Fact]
