@@ -2,6 +2,7 @@ namespace Brimerel.MIP.Platform.Facade
 {
     using System;
     using System.Collections.Concurrent;
+    using System.Collections.Generic;
     using System.Threading;
     using System.Threading.Tasks;
 
@@ -150,11 +151,9 @@ namespace Brimerel.MIP.Platform.Facade
 
         protected void HandleContinue<T>(int taskHash, Task<T> t, EventHandler<GenericEvent<T>> eventHandler)
         {
-            Task runningTask;
-            // If DiscardTask already removed the entry, the task was dropped and its result is
-            // thrown away without raising any event.
-            this.OngoingOperations.TryRemove(taskHash, out runningTask);
-            if (runningTask == null)
+            // If DiscardTask already removed the entry, or a newer task took its place, the task
+            // was dropped and its result is thrown away without raising any event.
+            if (!this.OngoingOperations.TryRemove(new KeyValuePair<int, Task>(taskHash, t)))
             {
                 return;
             }

@@ -127,6 +127,19 @@ namespace Brimerel.MIP.Platform.Facade.Tests
         }
 
         [Fact]
+        public async Task DiscardExisting_OnlyTheNewTaskReports()
+        {
+            var facade = new Replacing(_scheduler);
+            var raised = Wait.For<GenericEvent<int>>(h => facade.Done += h);
+
+            var old = facade.Run(() => { _release.Task.Wait(Wait.Timeout); return 1; });
+            facade.Run(() => old.Result + 1);
+            _release.SetResult();
+
+            Assert.Equal(2, (await raised).Result);
+        }
+
+        [Fact]
         public async Task SettingIsActive_RaisesIsActiveChanged()
         {
             var changed = Wait.For<bool>(h => _facade.IsActiveChanged += h);
@@ -134,6 +147,15 @@ namespace Brimerel.MIP.Platform.Facade.Tests
             _facade.IsActive = false;
 
             Assert.False(await changed);
+        }
+
+        private class Replacing : FacadeBase
+        {
+            public Replacing(TaskScheduler scheduler) : base(new FacadeActionManager(), scheduler) { }
+
+            public event EventHandler<GenericEvent<int>> Done;
+
+            public Task<int> Run(Func<int> func) => CreateAndStartTask(0, func, Done, true);
         }
     }
 }
