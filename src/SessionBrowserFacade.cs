@@ -171,9 +171,8 @@ namespace Brimerel.MIP.Platform.Facade
 
         public Task<IEnumerable<ImportItem>> GetImportItems(string path, ImportFileType importType = ImportFileType.Export)
         {
-            // Requests for the same path are merged whatever the import type, so a second call
-            // with another type gets the first call's result.
-            int taskHash = "GetImportItems".GetHashCode() +  path.GetHashCode();
+            // Requests for the same path and import type are merged.
+            int taskHash = "GetImportItems".GetHashCode() +  path.GetHashCode() + importType.GetHashCode();
             Func<IEnumerable<ImportItem>> func = () =>
             {
                 return this._reportingService.GetImportItemsFromExportData(path, importType);
@@ -193,11 +192,11 @@ namespace Brimerel.MIP.Platform.Facade
             // then be non-empty or First throws before any task starts.
             if (string.IsNullOrEmpty(filesPath))
             {
-                taskHash = "ImportSessions".GetHashCode() + importItems.First().GetHashCode();
+                taskHash = "ImportSessions".GetHashCode() + importItems.First().GetHashCode() + importType.GetHashCode();
             }
             else
             {
-                taskHash = "ImportSessions".GetHashCode() + filesPath.GetHashCode();
+                taskHash = "ImportSessions".GetHashCode() + filesPath.GetHashCode() + importType.GetHashCode();
             }
 
             Func<IEnumerable<Session>> func = () =>

@@ -60,7 +60,8 @@ namespace Brimerel.MIP.Platform.Facade.Tests
             var user = new User();
             var items = new List<ImportItem> { new ImportItem() };
             var sessions = new List<Session>();
-            _reporting.GetImportItemsFromExportData("x.zip", ImportFileType.Export).Returns(items);
+            _reporting.GetImportItemsFromExportData("x.zip", ImportFileType.Export).Returns(_ =>
+                _facade.GetImportItems("x.zip", (ImportFileType)1).Id == Task.CurrentId ? null : items);
             _reporting.Import(user, "files", items, ImportFileType.Export, "import").Returns(sessions);
             _reporting.Import(user, "", items, ImportFileType.Export, null).Returns(sessions);
             var imported = Wait.For<GenericEvent<IEnumerable<Session>>>(h => _facade.XmlImportedEvent += h);
