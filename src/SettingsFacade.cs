@@ -516,12 +516,9 @@ namespace Brimerel.MIP.Platform.Facade
 		/// </summary>
 		private void SettingsServiceOnApplicationSettingsUpdated(object sender, ApplicationSettings applicationSettings)
 		{
-			// Testing for null before invoking skips the call when nobody is subscribed; raising a
-			// field-like event with no handlers would throw NullReferenceException.
-			if (UpdateApplicationSettingsEvent != null)
-			{
-				UpdateApplicationSettingsEvent(this, new GenericEvent<bool>());
-			}
+			// HandleEvent reads the field once, so a listener leaving on another thread cannot
+			// make it invoke null.
+			this.HandleEvent(this, new GenericEvent<bool>(), this.UpdateApplicationSettingsEvent);
 		}
 	}
 }
