@@ -123,7 +123,7 @@ namespace Brimerel.MIP.Platform.Facade
 
         protected Task<T> CreateAndStartTask<T>(int taskHash, Func<T> func, EventHandler<GenericEvent<T>> eventHandler = null, bool discardExisting = false)
         {
-            Task fallback;
+            Task runningTask;
             // The lookup and insert share one lock, so two callers with the same hash cannot both
             // start a task.
             lock (this.OngoingOperations)
@@ -133,20 +133,20 @@ namespace Brimerel.MIP.Platform.Facade
                     this.DiscardTask(taskHash);
                 }
 
-                if (!this.OngoingOperations.TryGetValue(taskHash, out fallback))
+                if (!this.OngoingOperations.TryGetValue(taskHash, out runningTask))
                 {
                     Task<T> newTask = new Task<T>(() => func(), this.TokenSource.Token);
                     // The continuation is attached before Start so it cannot miss a task that
                     // finishes at once.
                     newTask.ContinueWith(t => this.HandleContinue(taskHash, t, eventHandler), this.Scheduler);
                     this.StartTask(taskHash, newTask);
-                    fallback = newTask;
+                    runningTask = newTask;
                 }
             }
 
             // If a running task with the same hash has a different result type, the cast yields
             // null.
-            return fallback as Task<T>;
+            return runningTask as Task<T>;
         }
 
         protected void HandleContinue<T>(int taskHash, Task<T> t, EventHandler<GenericEvent<T>> eventHandler)
@@ -167,23 +167,21 @@ namespace Brimerel.MIP.Platform.Facade
                 return;
             }
 
-            var tempHandler = eventHandler;
-
             if (t.Status == TaskStatus.Faulted)
             {
                 ExceptionEvent exceptionEvent = this.HandleException(t);
-                if (tempHandler != null)
+                if (eventHandler != null)
                 {
                     // A fault is reported twice: once through ExceptionCaught and again to the
                     // operation's handler with a default result.
-                    tempHandler(this, new GenericEvent<T> { Result = default(T), Exception = exceptionEvent });
+                    eventHandler(this, new GenericEvent<T> { Result = default(T), Exception = exceptionEvent });
                 }
             }
             else
             {
-                if (tempHandler != null)
+                if (eventHandler != null)
                 {
-                    tempHandler(this, new GenericEvent<T> { Result = t.Result, Exception = null });
+                    eventHandler(this, new GenericEvent<T> { Result = t.Result, Exception = null });
                 }
             }
         }
@@ -192,12 +190,12 @@ namespace Brimerel.MIP.Platform.Facade
         {
             lock (this.OngoingOperations)
             {
-                Task fallback;
+                Task runningTask;
                 // Removing the entry makes HandleContinue ignore the old task's completion, but
                 // the task itself keeps running.
-                this.OngoingOperations.TryRemove(taskHash, out fallback);
+                this.OngoingOperations.TryRemove(taskHash, out runningTask);
 
-                this.ActionManager.RemoveTask(this, fallback);
+                this.ActionManager.RemoveTask(this, runningTask);
             }
         }
 
@@ -218,7 +216,7 @@ namespace Brimerel.MIP.Platform.Facade
            return ex;
         }
 
-        protected virtual void Dispose(bool disposed)
+        protected virtual void Dispose(bool disposing)
         {
             if (this._disposed)
             {
@@ -241,10 +239,9 @@ namespace Brimerel.MIP.Platform.Facade
 
         protected void HandleEvent<T>(object sender, T e, EventHandler<T> eventHandler)
         {
-            var temp = eventHandler;
-            if (temp != null)
+            if (eventHandler != null)
             {
-                temp(sender, e);
+                eventHandler(sender, e);
             }
         }
     }

@@ -284,7 +284,7 @@ namespace Brimerel.MIP.Platform.Facade
             }
         }
 
-        protected override void Dispose(bool disposed)
+        protected override void Dispose(bool disposing)
         {
             // Unlike the browser facade, this detaches on every call, including finalizer calls,
             // and again on a repeated Dispose.
@@ -299,7 +299,7 @@ namespace Brimerel.MIP.Platform.Facade
             CreateNewSessionEvent = null;
             UpdateTemporarySessionEvent = null;
 
-            base.Dispose(disposed);
+            base.Dispose(disposing);
         }
 
         private void SessionService_TemporarySessionUpdated(object sender, Session e)
