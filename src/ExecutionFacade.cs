@@ -77,15 +77,13 @@ namespace Brimerel.MIP.Platform.Facade
             // The id uses the session object's hash, not its Id as ExecuteSessionPrepare does, so
             // two different Session instances with the same Id can get different ids.
             var tid = "RunPreExecutionChecks".GetHashCode() + session.GetHashCode();
-            Session sessionRef = session;
-            IProtocolRules rulesRef = rules;
             // Filled by the service through the ref parameter inside the task and returned as the
             // task result; it stays null if the service never assigns it.
             IList<PreExecutionInformation> info = null;
             return CreateAndStartTask(tid,
                 () =>
                 {
-                    _executionService.RunPreExecutionChecks(sessionRef, rulesRef, ref info);
+                    _executionService.RunPreExecutionChecks(session, rules, ref info);
                     return info;
                 }, PreExecutionCheckEvent);
         }
@@ -109,40 +107,35 @@ namespace Brimerel.MIP.Platform.Facade
         public Task<bool> HandlerUserAction(IUserActionPackage actionPackage)
         {
             var tid = "HandlerUserAction".GetHashCode() + actionPackage.GetHashCode();
-            var actionPackageRef = actionPackage;
-            var task = CreateAndStartTask(tid, () =>
+            return CreateAndStartTask(tid, () =>
             {
-                _executionService.HandleUserAction(actionPackageRef);
+                _executionService.HandleUserAction(actionPackage);
                 return true;
             }, HandlerUserActionEvent);
-            return task;
         }
 
         public Task<bool> Abort(AbortType abortType)
         {
             // Every abort request shares one id regardless of the abort type.
             var tid = "Abort".GetHashCode();
-            var task = CreateAndStartTask(tid, () =>
+            return CreateAndStartTask(tid, () =>
             {
                 _executionService.Abort(abortType);
                 return true;
             }, AbortEvent);
-            return task;
         }
 
         public Task<Guid> GetCurrentStepId()
         {
             // Started on the default scheduler rather than through CreateAndStartTask, so it is
             // not tracked by the manager and raises no facade event.
-            var task = Task.Factory.StartNew<Guid>(
+            return Task.Factory.StartNew(
                 () => _executionService.GetCurrentStepId());
-            return task;
         }
 
         public Task Pause(bool pause)
         {
-            var task = Task.Factory.StartNew(() => _executionService.Pause(pause));
-            return task;
+            return Task.Factory.StartNew(() => _executionService.Pause(pause));
         }
 
         public bool IsEngineExecuting()
@@ -169,7 +162,7 @@ namespace Brimerel.MIP.Platform.Facade
             // A facade built with the two-argument constructor has no instrument service, so
             // engine changes fail here.
             if (_instrumentService == null)
-                throw new Exception("Engine changing is not supported when instrument service is null"); ;
+                throw new Exception("Engine changing is not supported when instrument service is null");
             // An engine for an unknown serial comes back null and is reported as an exception,
             // which faults the task instead of returning false.
             IExecutionEngine engine = _instrumentService.GetExistingEngine(serial, true);
