@@ -119,14 +119,11 @@ namespace Brimerel.MIP.Platform.Facade
             // operation on the same serial gets the same id. A null serialNumber throws here, on
             // the caller's thread, before any task is created.
             var taskId = "RemoveInstrument".GetHashCode() + serialNumber.GetHashCode();
-            // The arguments are copied into locals that the lambda captures, so the delegate run
-            // by CreateAndStartTask uses the values given to this call.
-            var instrumentToRemove = serialNumber;
 
             Func<string> func = () =>
             {
-                _service.RemoveInstrument(instrumentToRemove);
-                return instrumentToRemove;
+                _service.RemoveInstrument(serialNumber);
+                return serialNumber;
             };
 
             return CreateAndStartTask(taskId, func, RemoveInstrumentEvent, false);
@@ -143,12 +140,10 @@ namespace Brimerel.MIP.Platform.Facade
             // The id hashes only the serial number, not the new name, so two renames of one
             // instrument to different names get the same id.
             var taskId = "RenameInstrument".GetHashCode() + serialNumber.GetHashCode();
-            string instrumentSerialToRename = serialNumber;
-            string name = newName;
 
             Func<bool> func = () =>
             {
-                _service.RenameInstrument(instrumentSerialToRename, name);
+                _service.RenameInstrument(serialNumber, newName);
                 return true;
             };
 
@@ -163,11 +158,10 @@ namespace Brimerel.MIP.Platform.Facade
         public Task<Instrument> GetInstrument(string serialNumber)
         {
             var taskId = "GetInstrument".GetHashCode() + serialNumber.GetHashCode();
-            var instrumentToGet = serialNumber;
 
             Func<Instrument> func = () =>
              {
-                 return _service.GetInstrument(instrumentToGet);
+                 return _service.GetInstrument(serialNumber);
             };
 
             return CreateAndStartTask(taskId, func, GetInstrumentEvent, false);
@@ -195,11 +189,10 @@ namespace Brimerel.MIP.Platform.Facade
         public Task<bool> ConnectSimulator(string serialNumber)
         {
             var taskId = "ConnectSimulator".GetHashCode() + serialNumber.GetHashCode();
-            var serial = serialNumber;
 
             Func<bool> func = () =>
             {
-                return _service.ConnectSimulator(serial);
+                return _service.ConnectSimulator(serialNumber);
             };
 
             // No completion event is passed here, so a caller learns the result only from the
@@ -230,11 +223,10 @@ namespace Brimerel.MIP.Platform.Facade
         public Task<bool> InitializeConnection(string serialNumber)
         {
             var taskId = "InitializeConnection".GetHashCode() + serialNumber.GetHashCode();
-            var serial = serialNumber;
 
             Func<bool> func = () =>
             {
-                return _service.InitializeConnection(serial);
+                return _service.InitializeConnection(serialNumber);
             };
 
             return CreateAndStartTask(taskId, func, InitializeConnectionEvent, false);
@@ -249,11 +241,10 @@ namespace Brimerel.MIP.Platform.Facade
         public Task<bool> CloseConnection(string serialNumber, bool forceClose = false)
         {
             var taskId = "CloseConnection".GetHashCode() + serialNumber.GetHashCode();
-            var serial = serialNumber;
 
             Func<bool> func = () =>
             {
-                return _service.CloseConnection(serial, forceClose);
+                return _service.CloseConnection(serialNumber, forceClose);
             };
 
             return CreateAndStartTask(taskId, func, CloseConnectionEvent, false);
@@ -271,12 +262,10 @@ namespace Brimerel.MIP.Platform.Facade
             // not the instrument serial, so the same procedure on two instruments gets the same
             // id. A null procedure throws here, before any task is created.
             var taskId = "ExecuteInstrumentProcedure".GetHashCode() + procedure.Procedure.GetHashCode();
-            var serial = instrumentSerial;
-            var proc = procedure;
 
             Func<bool> func = () =>
             {
-                return _service.ExecuteInstrumentProcedure(serial, proc);
+                return _service.ExecuteInstrumentProcedure(instrumentSerial, procedure);
             };
 
             return CreateAndStartTask(taskId, func, ExecuteInstrumentProcedureEvent, false);
@@ -290,13 +279,12 @@ namespace Brimerel.MIP.Platform.Facade
         public Task<bool> TryInstrumentReconnection(string serialNumber)
         {
             var taskId = "TryInstrumentReconnection".GetHashCode() + serialNumber.GetHashCode();
-            var serial = serialNumber;
 
             Func<bool> func = () =>
             {
                 // The returned true only means the call returned. It says nothing about whether
                 // the reconnection worked.
-                _service.TryInstrumentReconnection(serial);
+                _service.TryInstrumentReconnection(serialNumber);
                 return true;
             };
 
@@ -311,11 +299,10 @@ namespace Brimerel.MIP.Platform.Facade
         public Task<bool> Abort(string serialNumber)
         {
             var taskId = "Abort".GetHashCode() + serialNumber.GetHashCode();
-            var serial = serialNumber;
 
             Func<bool> func = () =>
             {
-                _service.Abort(serial);
+                _service.Abort(serialNumber);
                 return true;
             };
 
