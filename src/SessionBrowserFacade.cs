@@ -146,13 +146,10 @@ namespace Brimerel.MIP.Platform.Facade
             // is running returns the running task instead of starting another; pinning and
             // unpinning the same path can run side by side.
             int taskHash = "UpdateIsPinned".GetHashCode() + sessionPath.GetHashCode() + isPinned.GetHashCode();
-            // Captured into locals so the lambda holds the values passed to this call.
-            var currentSessionId = sessionPath;
-            var currentPinned = isPinned;
             Func<RecentSessionPersistClass> func = () =>
                 {
                     string identityName = Thread.CurrentPrincipal.Identity.Name;
-                    return this._settingsService.ChangeIsPinned(identityName, currentSessionId, currentPinned);
+                    return this._settingsService.ChangeIsPinned(identityName, sessionPath, isPinned);
                 };
             return this.CreateAndStartTask(taskHash, func, this.UpdateIsPinnedEvent);
         }

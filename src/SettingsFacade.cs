@@ -106,11 +106,10 @@ namespace Brimerel.MIP.Platform.Facade
 		{
 			// Need the guid here to prevent problems when the UI is requesting a settings update on two different threads
 			int actionId = "UpdateUserSettings".GetHashCode() + Guid.NewGuid().GetHashCode();
-			UserSettings current = settings;
 			Func<bool> action = () =>
 			{
 				string user = Thread.CurrentPrincipal.Identity.Name;
-				this.SettingsService.UpdateUserSettings(user, current);
+				this.SettingsService.UpdateUserSettings(user, settings);
 				return true;
 			};
 
@@ -132,13 +131,10 @@ namespace Brimerel.MIP.Platform.Facade
 		{
 			// Need the guid here to prevent problems when the UI is requesting a settings update on two different threads
 			int actionId = "UpdateApplicationSettings".GetHashCode() + Guid.NewGuid().GetHashCode();
-			ApplicationSettings current = settings;
 			Func<bool> action = () =>
 			{
-				this.SettingsService.SaveApplicationSettings(current);
-				// This reads the settings parameter rather than the captured current; both refer
-				// to the same object, so the logging flag follows whatever the object holds when
-				// the task runs.
+				this.SettingsService.SaveApplicationSettings(settings);
+				// The logging flag follows whatever the settings object holds when the task runs.
 				this.InstrumentService.SetGenerateInstrumentCommunicationsLog(settings.GenerateIntrumentCommunicationLog);
 				return true;
 			};
