@@ -232,9 +232,7 @@ namespace Brimerel.MIP.Platform.Facade
 
 		public Task<bool> UpdateUserGroup(UserGroup userGroup)
 		{
-			// The string starts with a space, so this id differs from the hash of
-			// "UpdateUserGroup".
-			int actionId = " UpdateUserGroup".GetHashCode();
+			int actionId = "UpdateUserGroup".GetHashCode();
 			Func<bool> action = () =>
 			{
 				return this.SettingsService.UpdateUserGroup(userGroup);
@@ -275,9 +273,7 @@ namespace Brimerel.MIP.Platform.Facade
 
 		public Task<bool> SetDefaultPlateTemplate(string userSid, PlateTemplate template)
 		{
-			// The string starts with a space, so this id differs from the hash of
-			// "SetDefaultPlateTemplate".
-			int actionId = " SetDefaultPlateTemplate".GetHashCode();
+			int actionId = "SetDefaultPlateTemplate".GetHashCode();
 			Func<bool> action = () =>
 			{
 				this.SettingsService.SetDefaultPlateTemplate(userSid, template);
