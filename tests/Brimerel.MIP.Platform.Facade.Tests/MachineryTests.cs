@@ -133,7 +133,7 @@ namespace Brimerel.MIP.Platform.Facade.Tests
             var raised = Wait.For<GenericEvent<int>>(h => facade.Done += h);
 
             var old = facade.Run(() => { _release.Task.Wait(Wait.Timeout); return 1; });
-            facade.Run(() => old.Result + 1);
+            _ = facade.Run(() => old.Result + 1);
             _release.SetResult();
 
             Assert.Equal(2, (await raised).Result);
